@@ -1,0 +1,12 @@
+namespace ObtaNo.IO {
+	/// <summary>
+	/// Holds no state, and constructing it has no effect.
+	/// </summary>
+	internal class RegistryService {
+		
+		public RegistryService ()
+		{
+		}
+
+	}
+}

@@ -1,0 +1,17 @@
+namespace ObtaNo.Util
+{
+	public class Point
+	{
+		public float x;
+		public float y;
+		public Point (float x, float y)
+		{
+			this.x = x;
+			this.y = y;
+		}
+		
+		public static Point ZERO{
+			get{return new Point(0, 0);}
+		}
+	}
+}
