@@ -4,6 +4,7 @@
 
 using UnityEngine;
 using ObtaNo;
+using ObtaNo.IO;
 
 public class BMConfirmation : MonoBehaviour {
 

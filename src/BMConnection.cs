@@ -5,13 +5,11 @@ using System.Net.Sockets;
 using System.Net;
 using UnityEngine;
 using System.Collections;
-using ObtaNo.HTML5;
 using ObtaNo.IO;
 using ObtaNo.Util;
 using ObtaNo.Devices;
 using ObtaNo;
 using ObtaNo.Discovery;
-using ObtaNo.MessageSerializer;
 using ObtaNo.Util.Logging;
 
 
@@ -665,7 +663,7 @@ public class BMConnection : MonoBehaviour
 		// the disposed one.
 		connection.Dispose ();
 		connection = null;
-		Invoke ("startupConnection", 5);
+		Invoke ("Setup", 5);
 	}
 	
 	public void DisconnectDevice (BMDevice device)
@@ -686,6 +684,12 @@ public class BMConnection : MonoBehaviour
 			Invoke ("resetDevice", 1.5f);
 			ControllerDevices.Clear ();
 		}
+	}
+
+	private void resetDevice ()
+	{
+		deviceToReset.UpdateConnectionState (ConnectionState.AVAILABLE);
+		deviceToReset = null;
 	}
 
 

@@ -9,6 +9,7 @@ public class ObtaNoAuthenticationModule : MonoBehaviour
 	public static ObtaNoAuthenticationModule instance;
 	public string appID;
 	public string devKey;
+	public static string VerifyURL = "http://registry.example:8080/registry/verify";
 	private bool isAppVerfied = true;
 	private static ILogger logger = LoggerFactory.GetLogger("ObtaNoAuthenticationModule");
 	private AuthenticationComplete authCompleteDelegate;
@@ -61,7 +62,7 @@ public class ObtaNoAuthenticationModule : MonoBehaviour
 	
 	private IEnumerator CheckWebService ()
 	{
-		string urlString = "http://registry.example:8080/registry/verify?app=" + this.appID + "&devKey=" + this.devKey;
+		string urlString = VerifyURL + "?app=" + this.appID + "&devKey=" + this.devKey;
 		
 		WWW www = new WWW(urlString);
 		yield return www;

@@ -13,6 +13,7 @@ namespace ObtaNo.Discovery {
 	public class SocketDiscoveryService : AbstractDiscoveryService, ISocketListener {
 		
 		public static BMAddress RegistryServiceAddress = new BMAddress("203.0.113.20",8088, 8088);
+		public static string RegistryServiceHost = "registry.example";
 		
 		private ReliableSocket socket;
 		public BMDevice localDevice;
@@ -47,7 +48,7 @@ namespace ObtaNo.Discovery {
 			if(socket == null){
 				socket = new ReliableSocket();
 				socket.AddListener(this);
-				socket.ConnectSocket("registry.example", RegistryServiceAddress);
+				socket.ConnectSocket(RegistryServiceHost, RegistryServiceAddress);
 			}
 		}
 		

@@ -178,7 +178,7 @@ namespace ObtaNo.IO
 
             switch (messageId)
             {
-                case "NetChannelPacket": Packet packet = parameters[0] as Packet; ReadPacket(packet); break;
+                case "NetChannelPacket": if (sender == this) ReadPacket(parameters[0] as Packet); break;
             }
         }
 

@@ -48,7 +48,7 @@ namespace ObtaNo.IO
 			base.Init();
 			
 			// Disable the LINGER socket option
-			SetSocketOption(SocketOptionLevel.Socket, SocketOptionName.DontLinger, 1);
+			SetSocketOption(SocketOptionLevel.Socket, SocketOptionName.Linger, new LingerOption(false, 0));
 	
 			// Disable Nagles mechanism by sending it out immediately
 			SetSocketOption(SocketOptionLevel.Socket, SocketOptionName.NoDelay, 1);

@@ -4,6 +4,7 @@ using System.Net;
 using System.Net.Sockets;
 using System.Threading;
 using ObtaNo.Util;
+using ObtaNo.Discovery;
 
 
 namespace ObtaNo.IO

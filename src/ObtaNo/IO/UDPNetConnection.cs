@@ -748,7 +748,7 @@ namespace ObtaNo.IO
             {
                 case("DeviceStateChange"):
                 if(deviceStateChange != null)
-                     deviceStateChange((BMInternalMessenger)this, (BMDevice)parameters[0], (ConnectionState)parameters[1], (ConnectionState)parameters[2]);
+                     deviceStateChange(this, (BMDevice)parameters[0], (ConnectionState)parameters[1], (ConnectionState)parameters[2]);
                     break;
             }
         }

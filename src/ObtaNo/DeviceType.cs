@@ -1,0 +1,4 @@
+namespace ObtaNo
+{
+	public enum DeviceType { iPhone, Android, Unity, Palm, Native, Server }
+}

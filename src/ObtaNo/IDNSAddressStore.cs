@@ -1,0 +1,11 @@
+using System.Net;
+
+namespace ObtaNo
+{
+	public interface IDNSAddressStore
+	{
+		void addAddress(IPAddress address);
+		void removeAddress(IPAddress address);
+		IPAddress[] getAddresses();
+	}
+}

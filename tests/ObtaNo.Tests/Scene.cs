@@ -1,0 +1,81 @@
+using System;
+using System.Collections;
+using System.IO;
+using System.Reflection;
+using System.Threading;
+using ObtaNo.Devices;
+using ObtaNo.Discovery;
+using ObtaNo.IO;
+using UnityEngine;
+using Xunit;
+
+// The SDK keeps static state, so the tests run one at a time.
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
+/// <summary>
+/// A fresh scene for each test: the engine stand-in emptied, the SDK's static state cleared, the
+/// console captured; Dispose quits the scene the way the engine does.
+/// </summary>
+public abstract class Scene : IDisposable
+{
+	private StringWriter log = new StringWriter();
+	private TextWriter console = Console.Out;
+
+	protected Scene()
+	{
+		EngineLoop.Reset();
+		Console.SetOut(TextWriter.Synchronized(log));
+		SetStatic(typeof(BMConnection), "brassInitialized", false);
+		SetStatic(typeof(BMNotification), "instance", null);
+		((IList)GetStatic(typeof(BMPopupNotification), "notifications")).Clear();
+		BMConnection.ControllerDevices.Clear();
+		BMConnection.fatalErrorMsg = "";
+		SocketDiscoveryService.slotId = 1;
+		DeviceStore.GetInstance().Clear();
+		Application.platform = RuntimePlatform.LinuxPlayer;
+	}
+
+	protected static void SetStatic(Type type, string name, object value)
+	{
+		type.GetField(name, BindingFlags.Static | BindingFlags.NonPublic | BindingFlags.Public).SetValue(null, value);
+	}
+
+	protected static object GetStatic(Type type, string name)
+	{
+		return type.GetField(name, BindingFlags.Static | BindingFlags.NonPublic | BindingFlags.Public).GetValue(null);
+	}
+
+	protected string Log {
+		get { return log.ToString(); }
+	}
+
+	/// <summary>
+	/// Runs frames until the condition holds, for at most the time given.
+	/// </summary>
+	protected static bool Until(Func<bool> condition, int milliseconds = 5000)
+	{
+		DateTime end = DateTime.Now.AddMilliseconds(milliseconds);
+		while (!condition()) {
+			if (DateTime.Now > end)
+				return false;
+			EngineLoop.RunFrame();
+			Thread.Sleep(10);
+		}
+		return true;
+	}
+
+	/// <summary>
+	/// Runs frames for the time given.
+	/// </summary>
+	protected static void Frames(int milliseconds)
+	{
+		Until(() => false, milliseconds);
+	}
+
+	public virtual void Dispose()
+	{
+		EngineLoop.Quit();
+		EngineLoop.Reset();
+		Console.SetOut(console);
+	}
+}

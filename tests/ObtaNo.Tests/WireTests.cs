@@ -1,0 +1,113 @@
+using System;
+using System.Net;
+using System.Threading;
+using ObtaNo;
+using ObtaNo.Devices;
+using ObtaNo.IO;
+using ObtaNo.Util;
+using UnityEngine;
+using Xunit;
+
+public class WireTests : Scene
+{
+	[Fact]
+	public void PacketWithCallReadsBackEqual()
+	{
+		BMAddress address = new BMAddress(IPAddress.Parse("10.1.2.3"), 9050, 9051);
+		Packet packet = Packet.CreatePacket(PacketType.DATA, new BMInvoke(7, "move", new object[] { 42, (short)-3, 1.5f, 2.25, true, "héllo", address }));
+		packet.Channel = 3;
+		packet.DeviceId = "phone1";
+		packet.DeviceName = "Pixel";
+		packet.DeviceType = DeviceType.Android;
+
+		Packet read = (Packet)new BMStream(packet.ToStream().Buffer).ReadObject();
+
+		Assert.Equal(3, read.Channel);
+		Assert.Equal("phone1", read.DeviceId);
+		Assert.Equal("Pixel", read.DeviceName);
+		Assert.Equal(DeviceType.Android, read.DeviceType);
+		BMInvoke call = (BMInvoke)read.Message;
+		Assert.Equal(7, call.ID);
+		Assert.Equal("move", call.Method);
+		Assert.Equal(new object[] { 42, (short)-3, 1.5f, 2.25, true, "héllo" }, call.Params[..6]);
+		BMAddress readAddress = (BMAddress)call.Params[6];
+		Assert.Equal(address.ToString(), readAddress.ToString());
+	}
+
+	[Fact]
+	public void TrimFramesTheBytesWrittenAndTheHandshakeIsTwelveBytes()
+	{
+		BMStream stream = new BMStream();
+		stream.WriteUTF("abc");
+		stream.WriteBoolean(true);
+
+		byte[] frame = stream.Trim().Buffer;
+
+		Assert.Equal(new byte[] { 6, 0, 0, 0, 3, 0, (byte)'a', (byte)'b', (byte)'c', 1 }, frame);
+		BMStream handshake = new BMStream(10);
+		handshake.WriteInt(8);
+		handshake.WriteInt(1);
+		handshake.WriteInt(2);
+		Assert.Equal(12, handshake.Buffer.Length);
+	}
+
+	[Fact]
+	public void UnknownClassIdAndShortInputThrow()
+	{
+		Assert.Throws<BMStreamException>(() => new BMStream(new byte[] { 99, 0 }).ReadObject());
+		Assert.Throws<BMStreamException>(() => new BMStream(new byte[] { 1, 0, 5 }).ReadObject());
+	}
+
+	[Fact]
+	public void StoreKeepsOneDevicePerIdAndFindsBySocket()
+	{
+		DeviceStore store = DeviceStore.GetInstance();
+		Android first = new Android("Pixel", "phone1");
+		Android again = new Android("Pixel 2", "phone1");
+		MultiSocket socket = new MultiSocket(new UnreliableSocket());
+		again.SetSocket(socket);
+
+		store.AddDevice(first);
+		store.AddDevice(again);
+		store.AddDevice(new iPhone("iPhone", "phone2"));
+
+		Assert.Equal(2, store.Size());
+		Assert.Same(again, store.GetDevice("phone1"));
+		Assert.Null(store.GetDevice(DeviceType.iPhone, "phone1"));
+		Assert.Same(again, store.GetDeviceBySocket(socket));
+		socket.Dispose();
+	}
+
+	private class Messenger : BMInternalMessenger
+	{
+		public event BMInternalMessageEvent BMInternalMessage;
+
+		public void Raise(string id)
+		{
+			BMInternalMessage(this, id, 5);
+		}
+	}
+
+	[Fact]
+	public void MessageFromAnotherThreadArrivesOnTheNextUpdate()
+	{
+		BMMessengerService service = BMMessengerService.getInstance();
+		Messenger messenger = new Messenger();
+		service.AddMessenger(messenger);
+		string got = null;
+		int thread = 0;
+		service.InternalMessage += (sender, id, parameters) => {
+			got = id + parameters[0];
+			thread = Environment.CurrentManagedThreadId;
+		};
+
+		Thread raiser = new Thread(() => messenger.Raise("ping"));
+		raiser.Start();
+		raiser.Join();
+
+		Assert.Null(got);
+		EngineLoop.RunFrame();
+		Assert.Equal("ping5", got);
+		Assert.Equal(Environment.CurrentManagedThreadId, thread);
+	}
+}
