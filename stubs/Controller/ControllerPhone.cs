@@ -22,16 +22,12 @@ public class ControllerPhone
 	/// The version this phone requires of the game, sent in its handshake.
 	/// </summary>
 	public Version RequiredVersion = SettingsManager.REQUIRED_VERSION;
-	public List<string> Calls = new List<string>();
-	public Dictionary<string, string> Cookies = new Dictionary<string, string>();
-	public Dictionary<string, byte[]> Sets = new Dictionary<string, byte[]>();
-	public bool Acked;
-	public int Echoes;
 
 	private TcpListener listener;
 	private UdpClient udp;
 	private StubLink registry, game;
 	private IPEndPoint gameEndPoint;
+	private Dictionary<string, string> cookies = new Dictionary<string, string>();
 	private Dictionary<string, byte[]> partial = new Dictionary<string, byte[]>();
 	private Dictionary<string, int> partialCount = new Dictionary<string, int>();
 	private Dictionary<int, TouchState> touches = new Dictionary<int, TouchState>();
@@ -88,7 +84,6 @@ public class ControllerPhone
 	{
 		if (packet.PacketType == PacketType.ACK) {
 			gameEndPoint = new IPEndPoint(game.RemoteEndPoint.Address, ((AckPacket)packet.Message).address.unreliablePort);
-			Acked = true;
 			Log("ACK from the game");
 		} else if (packet.Message is BMInvoke) {
 			Called((BMInvoke)packet.Message);
@@ -101,14 +96,11 @@ public class ControllerPhone
 	{
 		object[] args = call.Params ?? new object[0];
 		Log("call " + call.Method + "(" + string.Join(", ", args) + ")");
-		lock (Calls) {
-			Calls.Add(call.Method);
-		}
 		if (call.Method == "setCookie") {
-			Cookies[(string)args[0]] = (string)args[1];
+			cookies[(string)args[0]] = (string)args[1];
 		} else if (call.Method == "getCookie") {
 			string value;
-			Cookies.TryGetValue((string)args[0], out value);
+			cookies.TryGetValue((string)args[0], out value);
 			game.Send(StubLink.Call(Device, "getCookie", value ?? ""));
 		}
 	}
@@ -131,9 +123,6 @@ public class ControllerPhone
 		partialCount[setId] += size;
 		Log("chunk of " + setId + ": " + size + " bytes at " + start + " of " + total);
 		if (partialCount[setId] == total) {
-			lock (Sets) {
-				Sets[setId] = partial[setId];
-			}
 			Log("set " + setId + " (" + total + " bytes):\n" + Encoding.UTF8.GetString(partial[setId]));
 		}
 	}
@@ -143,11 +132,12 @@ public class ControllerPhone
 		try {
 			while (true) {
 				IPEndPoint from = null;
-				Packet packet = (Packet)new BMStream(udp.Receive(ref from)).ReadObject();
-				if (packet.PacketType == PacketType.ECHO) {
-					Interlocked.Increment(ref Echoes);
+				byte[] datagram = udp.Receive(ref from);
+				try {
+					Log("UDP " + ((Packet)new BMStream(datagram).ReadObject()).PacketType + " from the game");
+				} catch (BMStreamException) {
+					Log("UDP datagram that is no packet (" + datagram.Length + " bytes)");
 				}
-				Log("UDP " + packet.PacketType + " from the game");
 			}
 		} catch (SocketException) {
 		} catch (ObjectDisposedException) {

@@ -97,7 +97,7 @@ public class RegistryServer
 			return;
 		}
 		object[] args = call.Params ?? new object[0];
-		Log(call.Method + " from " + packet.DeviceName + " (" + packet.DeviceId + ") " + string.Join(", ", args));
+		Log(call.Method + " from " + packet.DeviceName + " (" + packet.DeviceId + ") " + string.Join(", ", Array.ConvertAll(args, Describe)));
 		lock (games) {
 			switch (call.Method) {
 				case "registry.register":
@@ -126,6 +126,15 @@ public class RegistryServer
 		}
 	}
 
+	private static string Describe(object arg)
+	{
+		BMRegistryInfo info = arg as BMRegistryInfo;
+		if (info == null) {
+			return "" + arg;
+		}
+		return info.device.GetDeviceName() + " of app " + info.appID + " at " + info.address + (info.isHost() ? ", " + info.currentPlayers + " of " + info.maxPlayers + " players" : "");
+	}
+
 	/// <summary>
 	/// The game gets the lowest slot that no other game of its app holds.
 	/// </summary>
@@ -143,8 +152,8 @@ public class RegistryServer
 	}
 
 	/// <summary>
-	/// The phone is listed for its app, and a visible game of that app with a free place is asked
-	/// to connect to it.
+	/// The phone is listed for its app, and a visible game of that app is asked to connect to it;
+	/// the game itself refuses a phone when its places are taken.
 	/// </summary>
 	private void Connect(BMRegistryInfo info)
 	{
@@ -157,9 +166,9 @@ public class RegistryServer
 			name = phone.GetDeviceName(), id = phone.GetDeviceId(), type = ((int)phone.GetDeviceType()).ToString(),
 			localAddress = info.address.address.ToString(), unreliablePort = info.address.unreliablePort, reliablePort = info.address.reliablePort
 		});
-		Game game = games.Find(g => g.info.appID == info.appID && g.visible && g.info.currentPlayers < g.info.maxPlayers);
+		Game game = games.Find(g => g.info.appID == info.appID && g.visible);
 		if (game == null) {
-			Log("no visible game of app " + info.appID + " with a free place");
+			Log("no visible game of app " + info.appID);
 			return;
 		}
 		Log("asking " + game.info.device.GetDeviceId() + " to connect " + phone.GetDeviceId());

@@ -172,10 +172,12 @@ namespace ObtaNo.IO
 		{
 			bool isData = (packet.PacketType == PacketType.DATA);
 
-			// sync on listeners reference, since in might change
-			lock(listeners.SyncRoot) 
+			// sync on listeners reference, since in might change: Dispose drops it while packets wait
+			ArrayList current = listeners;
+			if (current == null) return;
+			lock(current.SyncRoot) 
 			{
-				foreach (ISocketListener listener in listeners) 
+				foreach (ISocketListener listener in current) 
 				{
 					listener.ProcessPacket(packet);
 				}

@@ -92,6 +92,7 @@ namespace ObtaNo.IO
             {
                 checkStatusTimer.Dispose();
             }
+            instance = null;
 
             base.Dispose();
         }
