@@ -429,7 +429,7 @@ public class BMConnection : MonoBehaviour
 								//If the controller image is there, we don't want to disconnect
 								//But we certainly want to notify something happened on the connection.
 						} else {
-								if (base_exception.ErrorCode == 10048) {
+								if ((int)base_exception.SocketErrorCode == 10048) {
 										//10048 = address already bound.
 					
 										//We have 2 instances of the game running.

@@ -77,6 +77,7 @@ public class ControllerPhone
 			}
 		} catch (SocketException) {
 		} catch (ObjectDisposedException) {
+		} catch (InvalidOperationException) {
 		}
 	}
 

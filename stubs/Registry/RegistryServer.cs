@@ -80,6 +80,7 @@ public class RegistryServer
 			}
 		} catch (SocketException) {
 		} catch (ObjectDisposedException) {
+		} catch (InvalidOperationException) {
 		}
 	}
 

@@ -70,8 +70,8 @@ namespace UnityEngine
 		// State of the OnGUI pass; records is null outside it.
 		static List<GUIRecord> records;
 		static readonly List<Vector2> offsets = new List<Vector2>();
-		static int buttonCount;
-		static int clickedButton = -1;
+		static GUIRecord clickedButton;
+		static Vector2 clickPoint;
 
 		public static List<GUIRecord> LastFrame { get; private set; } = new List<GUIRecord>();
 
@@ -334,7 +334,7 @@ namespace UnityEngine
 
 		static void RunGUI(List<MonoBehaviour> behaviours)
 		{
-			clickedButton = -1;
+			clickedButton = null;
 			bool hasClick = false;
 			Vector2 click = Vector2.zero;
 			lock (sync) {
@@ -344,19 +344,16 @@ namespace UnityEngine
 				}
 			}
 			if (hasClick) {
-				// The topmost button is the last one drawn; it is found again by its ordinal among this frame's buttons.
-				int ordinal = 0;
+				// The topmost button is the last one drawn; it is found again in this frame by its text and
+				// texture under the point, since scripts may draw in another order once their depth is known.
+				clickPoint = click;
 				foreach (GUIRecord r in LastFrame) {
-					if (r.Kind != "Button")
-						continue;
-					if (r.Rect.Contains(click))
-						clickedButton = ordinal;
-					ordinal++;
+					if (r.Kind == "Button" && r.Rect.Contains(click))
+						clickedButton = r;
 				}
 			}
 			List<MonoBehaviour> drawn = behaviours.Where(b => FindMethod(b.GetType(), "OnGUI", 0) != null).OrderByDescending(b => b.guiDepth).ToList();
 			records = new List<GUIRecord>();
-			buttonCount = 0;
 			try {
 				foreach (MonoBehaviour b in drawn) {
 					if (b.destroyed)
@@ -371,7 +368,7 @@ namespace UnityEngine
 			} finally {
 				records = null;
 				offsets.Clear();
-				clickedButton = -1;
+				clickedButton = null;
 			}
 		}
 
@@ -406,7 +403,11 @@ namespace UnityEngine
 			if (records == null)
 				return false;
 			Record("Button", position, text, image);
-			return buttonCount++ == clickedButton;
+			GUIRecord drawn = records[records.Count - 1];
+			if (clickedButton == null || drawn.Text != clickedButton.Text || drawn.Texture != clickedButton.Texture || !drawn.Rect.Contains(clickPoint))
+				return false;
+			clickedButton = null;
+			return true;
 		}
 	}
 }
