@@ -27,7 +27,6 @@ namespace ObtaNo.Discovery {
 		public UDPDiscoveryService (int unreliableSocket, int reliableSocket) :
 		this (unreliableSocket, reliableSocket, false)
 		{
-			Init ();
 		}
 
 		protected void Init() {

@@ -31,6 +31,7 @@ namespace ObtaNo.IO
 
         private void AcceptConn(IAsyncResult iar)
         {
+            if (closing) return;
             Socket oldserver = (Socket)iar.AsyncState;
             Socket client = oldserver.EndAccept(iar);
             logger.Debug("Connection Established");
@@ -93,6 +94,7 @@ namespace ObtaNo.IO
                 server.Disconnect(true);
                 server.Close();
             }
+            server.Close();
         }
     }
 }

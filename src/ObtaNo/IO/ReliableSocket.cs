@@ -290,6 +290,7 @@ namespace ObtaNo.IO
 					{
 						log.Error("Problem reading from NetworkStream " + e.Message);
 						connected = false;
+						bytesRead = 0;
 					}
 
 					if (bytesRead > 0) 
