@@ -49,7 +49,10 @@ public class RegistryServer
 		new Thread(Serve) { IsBackground = true }.Start();
 	}
 
-	private static int FreePort()
+	/// <summary>
+	/// A port of 127.0.0.1 that nothing listens on.
+	/// </summary>
+	public static int FreePort()
 	{
 		TcpListener probe = new TcpListener(IPAddress.Loopback, 0);
 		probe.Start();

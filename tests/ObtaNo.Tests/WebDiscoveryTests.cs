@@ -1,6 +1,5 @@
 using System.Collections.Generic;
 using System.Net;
-using System.Net.Sockets;
 using System.Text.RegularExpressions;
 using ObtaNo;
 using ObtaNo.Discovery;
@@ -32,15 +31,6 @@ public class WebDiscoveryTests : Scene
 		phone = new ControllerPhone("Pixel", "phone1", 0, 0);
 		phone.Join("127.0.0.1", registry.TcpPort, "app-x");
 		Assert.True(Until(() => Log.Contains("no visible game of app app-x")));
-	}
-
-	private static int ClosedPort()
-	{
-		TcpListener probe = new TcpListener(IPAddress.Loopback, 0);
-		probe.Start();
-		int port = ((IPEndPoint)probe.LocalEndpoint).Port;
-		probe.Stop();
-		return port;
 	}
 
 	/// <summary>
@@ -79,7 +69,7 @@ public class WebDiscoveryTests : Scene
 	public void WebServiceDropsAListItCannotGet()
 	{
 		Join();
-		WebDiscoveryService service = new WebDiscoveryService("http://127.0.0.1:" + ClosedPort() + "/bmregistry/BMRegistry");
+		WebDiscoveryService service = new WebDiscoveryService("http://127.0.0.1:" + RegistryServer.FreePort() + "/bmregistry/BMRegistry");
 		bool raised = false, added = false;
 		service.DiscoveryComplete += devices => raised = true;
 		DeviceManager manager = DeviceManager.GetInstance().Initialize(service);
@@ -139,7 +129,7 @@ public class WebDiscoveryTests : Scene
 	[Fact]
 	public void UnreachableLicenceServiceLogsTheError()
 	{
-		ObtaNoAuthenticationModule.VerifyURL = "http://127.0.0.1:" + ClosedPort() + "/registry/verify";
+		ObtaNoAuthenticationModule.VerifyURL = "http://127.0.0.1:" + RegistryServer.FreePort() + "/registry/verify";
 		ObtaNoAuthenticationModule module = new GameObject("auth").AddComponent<ObtaNoAuthenticationModule>();
 		module.appID = "app-x";
 		bool refused = false;
