@@ -30,18 +30,6 @@ public class DeviceListTests : GameScene
 		return device;
 	}
 
-	private static List<GUIRecord> All(string textOrTexture)
-	{
-		return EngineLoop.LastFrame.FindAll(r => r.Text == textOrTexture || r.Texture == textOrTexture);
-	}
-
-	private static void ClickOn(string textOrTexture, int index = 0)
-	{
-		Rect r = All(textOrTexture)[index].Rect;
-		EngineLoop.Click(r.x + r.width / 2, r.y + r.height / 2);
-		EngineLoop.RunFrame();
-	}
-
 	/// <summary>
 	/// Lets the tweens of the list finish.
 	/// </summary>

@@ -69,11 +69,6 @@ public abstract class GameScene : Scene
 		return phone;
 	}
 
-	protected static bool Drawn(string text)
-	{
-		return UnityEngine.EngineLoop.LastFrame.Exists(r => r.Text == text || r.Texture == text);
-	}
-
 	public override void Dispose()
 	{
 		base.Dispose();

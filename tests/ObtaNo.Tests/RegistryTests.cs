@@ -15,8 +15,8 @@ public class RegistryTests : GameScene
 		Assert.Contains("True: registered with registry server", Log);
 		Assert.True(Until(() => SocketDiscoveryService.slotId == 1));
 		Assert.True(Until(() => Drawn("Slot 1")));
-		GUIRecord slot = EngineLoop.LastFrame.Find(r => r.Text == "Slot 1");
-		GUIRecord layer = EngineLoop.LastFrame.Find(r => r.Texture == "bmLogoColor");
+		GUIRecord slot = Find("Slot 1");
+		GUIRecord layer = Find("bmLogoColor");
 		Assert.Equal(BMSlotDisplay.GetSlotColor(1).ToString(), slot.Color.ToString());
 		Assert.Equal(BMSlotDisplay.GetSlotColor(1).ToString(), layer.Color.ToString());
 		EngineLoop.Skip(BMSlotDisplay.displayTime);

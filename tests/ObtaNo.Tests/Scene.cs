@@ -1,5 +1,6 @@
 using System;
 using System.Collections;
+using System.Collections.Generic;
 using System.IO;
 using System.Reflection;
 using System.Threading;
@@ -47,6 +48,35 @@ public abstract class Scene : IDisposable
 
 	protected string Log {
 		get { return log.ToString(); }
+	}
+
+	/// <summary>
+	/// What the last frame drew with that text or texture, in draw order.
+	/// </summary>
+	protected static List<GUIRecord> All(string textOrTexture)
+	{
+		return EngineLoop.LastFrame.FindAll(r => r.Text == textOrTexture || r.Texture == textOrTexture);
+	}
+
+	protected static GUIRecord Find(string textOrTexture)
+	{
+		return EngineLoop.LastFrame.Find(r => r.Text == textOrTexture || r.Texture == textOrTexture);
+	}
+
+	protected static bool Drawn(string textOrTexture)
+	{
+		return Find(textOrTexture) != null;
+	}
+
+	/// <summary>
+	/// Clicks the middle of what the last frame drew (the index-th of that text or texture) and
+	/// runs the frame that takes the click.
+	/// </summary>
+	protected static void ClickOn(string textOrTexture, int index = 0)
+	{
+		Rect r = All(textOrTexture)[index].Rect;
+		EngineLoop.Click(r.x + r.width / 2, r.y + r.height / 2);
+		EngineLoop.RunFrame();
 	}
 
 	/// <summary>

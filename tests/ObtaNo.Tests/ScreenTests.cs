@@ -18,18 +18,6 @@ public class ScreenTests : Scene
 		game = HostScene.Build("");
 	}
 
-	private static GUIRecord Find(string textOrTexture)
-	{
-		return EngineLoop.LastFrame.Find(r => r.Text == textOrTexture || r.Texture == textOrTexture);
-	}
-
-	private static void ClickOn(string textOrTexture)
-	{
-		Rect r = Find(textOrTexture).Rect;
-		EngineLoop.Click(r.x + r.width / 2, r.y + r.height / 2);
-		EngineLoop.RunFrame();
-	}
-
 	private static Android Phone(string name, string id, ConnectionState state)
 	{
 		Android device = new Android(name, id);
