@@ -663,7 +663,19 @@ public class BMConnection : MonoBehaviour
 		// the disposed one.
 		connection.Dispose ();
 		connection = null;
-		Invoke ("Setup", 5);
+		Invoke ("startupConnection", 5);
+	}
+
+	/// <summary>
+	/// Sets up again and hands the fresh connection the host device, which Setup makes only once.
+	/// </summary>
+	private void startupConnection ()
+	{
+		Setup ();
+		if (unityDevice != null && unityDevice.GetConnection () != connection) {
+			unityDevice.UpdateConnectionState (ConnectionState.NOT_CONNECTED);
+			connection.ConnectDevice (unityDevice);
+		}
 	}
 	
 	public void DisconnectDevice (BMDevice device)

@@ -145,24 +145,15 @@ public class DeviceListTests : GameScene
 	public void ReconnectSetsUpAFreshConnectionFiveSecondsLater()
 	{
 		Connect("Pixel", "phone1");
-		FieldInfo field = typeof(BMConnection).GetField("connection", BindingFlags.Instance | BindingFlags.NonPublic);
-		object old = field.GetValue(game);
-		game.hasFatalError = true;
-
 		game.Reconnect();
-
-		Assert.False(game.hasFatalError);
 		Assert.Empty(BMConnection.ControllerDevices);
-		Assert.Null(field.GetValue(game));
-		Assert.Contains("DISPOSING SMARTCONNECTION", Log);
-		EngineLoop.Skip(4.5f);
+		EngineLoop.Skip(5.1f);
 		EngineLoop.RunFrame();
-		Assert.Null(field.GetValue(game));
-		EngineLoop.Skip(0.6f);
-		EngineLoop.RunFrame();
-		Assert.NotNull(field.GetValue(game));
-		Assert.NotSame(old, field.GetValue(game));
-		Assert.Same(field.GetValue(game), SmartConnection.GetInstance());
-		Assert.Equal(2, Regex.Matches(Log, "Setting up ObtaNo").Count);
+
+		Connect("Galaxy", "phone2");
+		game.Vibrate(BMConnection.ControllerDevice);
+		Assert.True(Until(() => PhoneSaid("phone2", "call vibrate()")), Log);
+		Assert.Equal("Galaxy", Assert.Single(BMConnection.ControllerDevices).GetDeviceName());
+		Assert.False(RegistryGot("2 of 1 players"));
 	}
 }

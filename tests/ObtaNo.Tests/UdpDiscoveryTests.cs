@@ -22,7 +22,7 @@ public class UdpDiscoveryTests : Scene
 	{
 		SettingsManager.UID = APP;
 		SettingsManager.isSeriouslyFunControlled = false;
-		DeviceManager.GetInstance().LocalDevice = null;
+		SetStatic(typeof(DeviceManager), "instance", null);
 	}
 
 	public override void Dispose()
@@ -85,6 +85,8 @@ public class UdpDiscoveryTests : Scene
 	public void PingOfTheAppAddsThePhoneOnceOtherUidsAreIgnored()
 	{
 		Start();
+		List<string> announced = new List<string>();
+		DeviceManager.GetInstance().Initialize(service).DeviceAdded += device => announced.Add(device.GetDeviceId());
 		string sfc = (string)GetStatic(typeof(SettingsManager), "SFCUID");
 
 		Ping("other", "another-app");
@@ -96,6 +98,7 @@ public class UdpDiscoveryTests : Scene
 		Assert.Empty(added);
 		Frames(100);
 		Assert.Equal(new[] { "phone1" }, added);
+		Assert.Equal(added, announced);
 		Assert.Equal(1, DeviceStore.GetInstance().Size());
 		SettingsManager.isSeriouslyFunControlled = true;
 		Ping("sfc", sfc);

@@ -162,7 +162,7 @@ namespace ObtaNo.Discovery {
 			switch(messageId){
 				case "DeviceAdded":
 				{
-					if (DeviceAdded != null) {
+					if (sender == this && DeviceAdded != null) {
 						DeviceAdded(parameters[0] as BMDevice);
 						
 					}

@@ -201,7 +201,7 @@ namespace ObtaNo.Discovery {
 		/// Parameters.
 		/// </param>
 		public void HandleInternalMessage(BMInternalMessenger sender, string messageId, params object[] parameters) {
-			if (messageId == "DeviceAdded") {
+			if (sender == this && messageId == "DeviceAdded") {
 				if (df != null) df (parameters[0] as BMDevice);
 			}
 		}

@@ -747,7 +747,7 @@ namespace ObtaNo.IO
             switch (messageId)
             {
                 case("DeviceStateChange"):
-                if(deviceStateChange != null)
+                if(sender == this && deviceStateChange != null)
                      deviceStateChange(this, (BMDevice)parameters[0], (ConnectionState)parameters[1], (ConnectionState)parameters[2]);
                     break;
             }
