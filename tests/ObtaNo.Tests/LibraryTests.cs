@@ -16,6 +16,7 @@ public class LibraryTests : Scene
 {
 	private string prefsPath = PlayerPrefs.FilePath;
 	private LogLevel level = LoggerFactory.LogLevel;
+	private object sdkLogger = GetStatic(typeof(LoggerFactory), "logger");
 	private Version required = SettingsManager.REQUIRED_VERSION;
 
 	public LibraryTests()
@@ -115,11 +116,13 @@ public class LibraryTests : Scene
 	public void LogLevelFiltersAndCategoryPrefixesNewestLineFirst()
 	{
 		InGameLogger inGame = new InGameLogger();
-		ILogger logger = new CategoryLogger("Game", inGame);
+		LoggerFactory.SetLogger(inGame);
+		ILogger logger = LoggerFactory.GetLogger("Game");
 		LoggerFactory.LogLevel = LogLevel.WARN;
 
 		logger.Debug("d");
 		logger.Info("i");
+		logger.Info("i {0}", 1);
 		logger.Warn("w {0}", 1);
 		logger.Error("e");
 
@@ -174,6 +177,7 @@ public class LibraryTests : Scene
 		SetStatic(typeof(DNSUtility), "addressList", null);
 		DNSUtility.addressStore = null;
 		LoggerFactory.LogLevel = level;
+		SetStatic(typeof(LoggerFactory), "logger", sdkLogger);
 		SetStatic(typeof(SettingsManager), "_required", required);
 		base.Dispose();
 	}

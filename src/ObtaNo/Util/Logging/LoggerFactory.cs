@@ -53,7 +53,7 @@ namespace ObtaNo.Util.Logging
 		public void Info (string message, params object[] paramsList)
 		{
 			
-			logger.Print ("INFO", message, paramsList);
+			logger.Info (message, paramsList);
 		}
 
 		public void Debug ()
