@@ -184,26 +184,36 @@ public class RegistryServer
 		try {
 			while (true) {
 				HttpListenerContext context = web.GetContext();
-				string app = context.Request.QueryString["app"] ?? "";
-				string body;
-				Log("HTTP " + context.Request.Url.PathAndQuery);
-				if (context.Request.Url.AbsolutePath == "/registry/verify") {
-					body = "<html><body><h1>" + REFUSAL + "</h1></body></html>";
-				} else {
-					lock (games) {
-						List<ResponseDeviceNode> listed = phones.ContainsKey(app) ? phones[app] : new List<ResponseDeviceNode>();
-						if (context.Request.QueryString["action"] == "remove") {
-							listed.RemoveAll(n => n.id == context.Request.QueryString["id"]);
-						}
-						body = JsonMapper.ToJson(listed.ToArray());
-					}
+				try {
+					Reply(context);
+				} catch (Exception e) {
+					// The client left first, or the listener already answered (a POST with no body).
+					Log("HTTP reply failed: " + e.Message);
 				}
-				byte[] bytes = Encoding.UTF8.GetBytes(body);
-				context.Response.OutputStream.Write(bytes, 0, bytes.Length);
-				context.Response.Close();
 			}
 		} catch (HttpListenerException) {
 		} catch (ObjectDisposedException) {
 		}
+	}
+
+	private void Reply(HttpListenerContext context)
+	{
+		string app = context.Request.QueryString["app"] ?? "";
+		string body;
+		Log("HTTP " + context.Request.Url.PathAndQuery);
+		if (context.Request.Url.AbsolutePath == "/registry/verify") {
+			body = "<html><body><h1>" + REFUSAL + "</h1></body></html>";
+		} else {
+			lock (games) {
+				List<ResponseDeviceNode> listed = phones.ContainsKey(app) ? phones[app] : new List<ResponseDeviceNode>();
+				if (context.Request.QueryString["action"] == "remove") {
+					listed.RemoveAll(n => n.id == context.Request.QueryString["id"]);
+				}
+				body = JsonMapper.ToJson(listed.ToArray());
+			}
+		}
+		byte[] bytes = Encoding.UTF8.GetBytes(body);
+		context.Response.OutputStream.Write(bytes, 0, bytes.Length);
+		context.Response.Close();
 	}
 }
