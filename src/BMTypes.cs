@@ -11,6 +11,6 @@ public delegate void AuthenticationComplete(bool verified);
 public delegate void AuthenticationError(string message);
 
 /// <summary>
-/// Kinds of statistic for ObtaNoAuthenticationModule.LogStat, which records none yet.
+/// Kinds of statistic for ObtaNoAuthenticationModule.LogStat.
 /// </summary>
 public enum StatTypes { }

@@ -17,7 +17,6 @@ public class StubLink
 	/// The version this side requires of the other, sent in its handshake.
 	/// </summary>
 	public Version RequiredVersion = SettingsManager.REQUIRED_VERSION;
-	public Version RemoteVersion;
 
 	private TcpClient client;
 	private NetworkStream stream;
@@ -96,8 +95,6 @@ public class StubLink
 				stream.ReadExactly(body, 0, body.Length);
 				BMStream input = new BMStream(body);
 				if (handshake) {
-					int version = input.ReadInt();
-					RemoteVersion = new Version((version >> 24) & 0xFF, (version >> 16) & 0xFF, version & 0xFFFF);
 					handshake = false;
 				} else if (PacketReceived != null) {
 					PacketReceived((Packet)input.ReadObject(), input);

@@ -4,7 +4,6 @@ using System.Collections;
 using System.Collections.Generic;
 using System.Linq;
 using System.Reflection;
-using System.Text;
 
 namespace UnityEngine
 {
@@ -24,18 +23,6 @@ namespace UnityEngine
 			Text = text;
 			Texture = texture;
 			Color = color;
-		}
-
-		public override string ToString()
-		{
-			StringBuilder sb = new StringBuilder();
-			sb.Append(Kind).Append(' ').Append(Rect);
-			if (Text != null)
-				sb.Append(" \"").Append(Text.Replace("\r", "\\r").Replace("\n", "\\n")).Append('"');
-			if (Texture != null)
-				sb.Append(" texture=").Append(Texture);
-			sb.Append(" color=").Append(Color);
-			return sb.ToString();
 		}
 	}
 
@@ -131,14 +118,6 @@ namespace UnityEngine
 				clicks.Clear();
 				LastFrame = new List<GUIRecord>();
 			}
-		}
-
-		public static string Describe()
-		{
-			StringBuilder sb = new StringBuilder();
-			foreach (GUIRecord r in LastFrame)
-				sb.Append(r).Append('\n');
-			return sb.ToString();
 		}
 
 		internal static List<GameObject> SceneSnapshot()

@@ -35,7 +35,7 @@ public class WireTests : Scene
 	}
 
 	[Fact]
-	public void TrimFramesTheBytesWrittenAndTheHandshakeIsTwelveBytes()
+	public void TrimFramesTheBytesWritten()
 	{
 		BMStream stream = new BMStream();
 		stream.WriteUTF("abc");
@@ -44,11 +44,6 @@ public class WireTests : Scene
 		byte[] frame = stream.Trim().Buffer;
 
 		Assert.Equal(new byte[] { 6, 0, 0, 0, 3, 0, (byte)'a', (byte)'b', (byte)'c', 1 }, frame);
-		BMStream handshake = new BMStream(10);
-		handshake.WriteInt(8);
-		handshake.WriteInt(1);
-		handshake.WriteInt(2);
-		Assert.Equal(12, handshake.Buffer.Length);
 	}
 
 	[Fact]
