@@ -30,6 +30,8 @@ namespace ObtaNo.IO
 
 		protected bool isMulticast = false;
 
+		private bool receiving = false;
+
 		#endregion
 
 		/// <summary>
@@ -58,6 +60,11 @@ namespace ObtaNo.IO
 
 		public override void BeginWaitingForData()
 		{
+			// The connection's socket is shared by each device's MultiSocket, which calls this again:
+			// one receive at a time, since they all fill the same receiveBuffer.
+			if (receiving)
+				return;
+			receiving = true;
 			base.BeginWaitingForData();
 
 			// start receiving
