@@ -245,6 +245,6 @@ public class ControllerPhone
 		if (game != null) game.Close();
 		if (registry != null) registry.Close();
 		listener.Stop();
-		udp.Close();
+		udp.Client.Close();
 	}
 }
