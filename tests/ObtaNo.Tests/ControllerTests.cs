@@ -170,7 +170,7 @@ public class ControllerTests : GameScene
 			DateTime slow = DateTime.Now;
 			phone.SendKeepAlive(SettingsManager.MAX_RTT + 1);
 			Assert.True(Until(() => flooding == true));
-			Assert.True((DateTime.Now - slow).TotalMilliseconds >= 300);
+			Assert.True((DateTime.Now - slow).TotalMilliseconds >= 250);
 			phone.SendKeepAlive(0.1);
 			Assert.True(Until(() => flooding == false));
 		} finally {

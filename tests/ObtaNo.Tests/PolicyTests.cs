@@ -67,6 +67,9 @@ public class PolicyTests : GameScene
 			Assert.DoesNotContain("Received data that is not a packet", Log);
 			client.GetStream().Write(new byte[] { 99, 0 }, 0, 2);
 			Assert.True(Until(() => Log.Contains("Received data that is not a packet"), 2000));
+			// Disposed before the client leaves, so the server does not wait for a next client.
+			flash.Dispose();
+			flash = null;
 		}
 	}
 

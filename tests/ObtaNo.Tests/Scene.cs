@@ -20,12 +20,23 @@ using Xunit;
 public abstract class Scene : IDisposable
 {
 	private StringWriter log = new StringWriter();
+	private TextWriter logWriter;
 	private TextWriter console = Console.Out;
+
+	/// <summary>
+	/// The test thread and the test host hold pool threads that an engine's main thread does not,
+	/// so on a two-core machine the SDK's timers would wait for the pool to grow.
+	/// </summary>
+	static Scene()
+	{
+		ThreadPool.SetMinThreads(16, 16);
+	}
 
 	protected Scene()
 	{
 		EngineLoop.Reset();
-		Console.SetOut(TextWriter.Synchronized(log));
+		logWriter = TextWriter.Synchronized(log);
+		Console.SetOut(logWriter);
 		SetStatic(typeof(BMConnection), "brassInitialized", false);
 		SetStatic(typeof(BMNotification), "instance", null);
 		((IList)GetStatic(typeof(BMPopupNotification), "notifications")).Clear();
@@ -47,7 +58,7 @@ public abstract class Scene : IDisposable
 	}
 
 	protected string Log {
-		get { return log.ToString(); }
+		get { lock (logWriter) return log.ToString(); }
 	}
 
 	/// <summary>
