@@ -1,8 +1,6 @@
 using System.Collections.Generic;
 using System.Net;
 using System.Net.Sockets;
-using System.Reflection;
-using System.Text.RegularExpressions;
 using ObtaNo;
 using ObtaNo.Devices;
 using ObtaNo.IO;
