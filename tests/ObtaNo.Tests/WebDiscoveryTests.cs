@@ -7,9 +7,8 @@ using ObtaNo.IO;
 using UnityEngine;
 using Xunit;
 
-public class WebDiscoveryTests : Scene
+public class WebDiscoveryTests : GameScene
 {
-	private RegistryServer registry = new RegistryServer(0, 0);
 	private ControllerPhone phone;
 	private string uid = SettingsManager.UID, webURL = WebDiscoveryService.HostURL, unityURL = UnityWebDiscoveryService.HostURL, verifyURL = ObtaNoAuthenticationModule.VerifyURL;
 	private bool sfc = SettingsManager.isSeriouslyFunControlled;
@@ -19,18 +18,16 @@ public class WebDiscoveryTests : Scene
 	public WebDiscoveryTests()
 	{
 		SetStatic(typeof(DeviceManager), "instance", null);
-		SettingsManager.UID = "app-x";
-		HostScene.PointAt("127.0.0.1", registry.TcpPort, registry.HttpPort);
+		SettingsManager.UID = APP;
 	}
 
 	/// <summary>
-	/// A phone asks the registry to join app-x; with no game there, the registry only lists it.
+	/// A phone asks the registry to join the app; with no game there, the registry only lists it.
 	/// </summary>
 	private void Join()
 	{
-		phone = new ControllerPhone("Pixel", "phone1", 0, 0);
-		phone.Join("127.0.0.1", registry.TcpPort, "app-x");
-		Assert.True(Until(() => Log.Contains("no visible game of app app-x")));
+		phone = Join("Pixel", "phone1");
+		Assert.True(Until(() => RegistryGot("no visible game of app " + APP)));
 	}
 
 	/// <summary>
@@ -96,7 +93,7 @@ public class WebDiscoveryTests : Scene
 		DeviceManager.GetInstance().Initialize(service).Start();
 
 		Assert.True(Until(() => lists.Count == 2));
-		Assert.Contains("action=list&app=" + GetStatic(typeof(SettingsManager), "SFCUID"), Log);
+		Assert.True(RegistryGot("action=list&app=" + GetStatic(typeof(SettingsManager), "SFCUID")));
 		Assert.Empty(lists[0]);
 		BMDevice device = Assert.Single(lists[1]);
 		Assert.Equal("phone1", device.GetDeviceId());
@@ -105,7 +102,7 @@ public class WebDiscoveryTests : Scene
 		Assert.Equal(2, lists.Count);
 
 		service.KillDevice(device);
-		Assert.True(Until(() => Log.Contains("action=remove&app=app-x&id=phone1")));
+		Assert.True(Until(() => RegistryGot("action=remove&app=" + APP + "&id=phone1")));
 		EngineLoop.Skip(UnityWebDiscoveryService.CheckUpdateDuration);
 
 		Assert.True(Until(() => lists.Count == 4));
@@ -115,7 +112,7 @@ public class WebDiscoveryTests : Scene
 	[Fact]
 	public void HostLearnsTheLicenceRefusal()
 	{
-		ObtaNoAuthenticationModule module = HostScene.Build("app-x").GetComponent<ObtaNoAuthenticationModule>();
+		ObtaNoAuthenticationModule module = HostScene.Build(APP).GetComponent<ObtaNoAuthenticationModule>();
 		string refusal = null;
 		module.AuthenticationErrorEvent += message => refusal = message;
 
@@ -131,7 +128,7 @@ public class WebDiscoveryTests : Scene
 	{
 		ObtaNoAuthenticationModule.VerifyURL = "http://127.0.0.1:" + RegistryServer.FreePort() + "/registry/verify";
 		ObtaNoAuthenticationModule module = new GameObject("auth").AddComponent<ObtaNoAuthenticationModule>();
-		module.appID = "app-x";
+		module.appID = APP;
 		bool refused = false;
 		module.AuthenticationErrorEvent += message => refused = true;
 
@@ -144,8 +141,6 @@ public class WebDiscoveryTests : Scene
 	{
 		((DeviceManager)GetStatic(typeof(DeviceManager), "instance"))?.Dispose();
 		base.Dispose();
-		phone?.Quit();
-		registry.Stop();
 		SettingsManager.UID = uid;
 		SettingsManager.isSeriouslyFunControlled = sfc;
 		WebDiscoveryService.HostURL = webURL;
