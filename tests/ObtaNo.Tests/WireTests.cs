@@ -14,8 +14,9 @@ public class WireTests : Scene
 	public void PacketWithCallReadsBackEqual()
 	{
 		BMAddress address = new BMAddress(IPAddress.Parse("10.1.2.3"), 9050, 9051);
-		Packet packet = Packet.CreatePacket(PacketType.DATA, new BMInvoke(7, "move", new object[] { 42, (short)-3, 1.5f, 2.25, true, "héllo", address }));
+		Packet packet = Packet.CreatePacket(PacketType.DATA, new BMInvoke(7, "move", new object[] { 42, (short)-3, (ushort)65000, 1.5f, 2.25, true, "héllo", address }));
 		packet.Channel = 3;
+		packet.TimeStamp = 1234.5;
 		packet.DeviceId = "phone1";
 		packet.DeviceName = "Pixel";
 		packet.DeviceType = DeviceType.Android;
@@ -26,11 +27,12 @@ public class WireTests : Scene
 		Assert.Equal("phone1", read.DeviceId);
 		Assert.Equal("Pixel", read.DeviceName);
 		Assert.Equal(DeviceType.Android, read.DeviceType);
+		Assert.Equal(1234.5, read.TimeStamp);
 		BMInvoke call = (BMInvoke)read.Message;
 		Assert.Equal(7, call.ID);
 		Assert.Equal("move", call.Method);
-		Assert.Equal(new object[] { 42, (short)-3, 1.5f, 2.25, true, "héllo" }, call.Params[..6]);
-		BMAddress readAddress = (BMAddress)call.Params[6];
+		Assert.Equal(new object[] { 42, (short)-3, (ushort)65000, 1.5f, 2.25, true, "héllo" }, call.Params[..7]);
+		BMAddress readAddress = (BMAddress)call.Params[7];
 		Assert.Equal(address.ToString(), readAddress.ToString());
 	}
 

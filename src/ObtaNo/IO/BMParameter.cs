@@ -96,6 +96,9 @@ namespace ObtaNo.IO
 					case "Int16":
 						bytes = BitConverter.GetBytes((Int16)val);
 						break;
+					case "UInt16":
+						bytes = BitConverter.GetBytes((UInt16)val);
+						break;
 					case "Int32":
 						bytes = BitConverter.GetBytes((int)val);
 						break;
