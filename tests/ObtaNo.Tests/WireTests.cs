@@ -1,5 +1,6 @@
 using System;
 using System.Net;
+using System.Net.Sockets;
 using System.Threading;
 using ObtaNo;
 using ObtaNo.Devices;
@@ -73,6 +74,44 @@ public class WireTests : Scene
 		Assert.Null(store.GetDevice(DeviceType.iPhone, "phone1"));
 		Assert.Same(again, store.GetDeviceBySocket(socket));
 		socket.Dispose();
+	}
+
+	private class SlowListener : ISocketListener
+	{
+		public ManualResetEventSlim Handling = new ManualResetEventSlim(), Disposed = new ManualResetEventSlim();
+		public int Packets;
+
+		public void ProcessPacket(Packet packet)
+		{
+			Packets++;
+			Handling.Set();
+			Disposed.Wait(2000);
+		}
+
+		public void SocketConnected(BMSocket socket, bool connected) { }
+
+		public void SocketFailed(BMSocketException e) { }
+	}
+
+	[Fact]
+	public void SocketDisposedWhileItsPacketIsHandledEndsQuietly()
+	{
+		UnreliableSocket socket = new UnreliableSocket();
+		socket.BindSocket(new BMAddress(IPAddress.Loopback, 0, 0));
+		SlowListener listener = new SlowListener();
+		socket.AddListener(listener);
+		socket.BeginWaitingForData();
+		byte[] bytes = Packet.CreatePacket(PacketType.DATA, null).ToStream().Buffer;
+		using (UdpClient phone = new UdpClient()) {
+			phone.Send(bytes, bytes.Length, new IPEndPoint(IPAddress.Loopback, ((IPEndPoint)socket.LocalEndPoint).Port));
+		}
+		Assert.True(listener.Handling.Wait(2000));
+
+		socket.Dispose();
+		listener.Disposed.Set();
+
+		Thread.Sleep(200);
+		Assert.Equal(1, listener.Packets);
 	}
 
 	private class Messenger : BMInternalMessenger

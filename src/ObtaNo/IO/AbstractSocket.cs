@@ -86,7 +86,7 @@ namespace ObtaNo.IO
 
 			// Disable lingering on close
 			LingerOption NoDelay = new LingerOption(false, 0);
-			SetSocketOption(SocketOptionLevel.Socket, SocketOptionName.DontLinger, NoDelay);
+			SetSocketOption(SocketOptionLevel.Socket, SocketOptionName.Linger, NoDelay);
 
 			// Start up the threads that will read and write off the two queues
 			StartQueueReaders();
@@ -172,12 +172,13 @@ namespace ObtaNo.IO
 		{
 			bool isData = (packet.PacketType == PacketType.DATA);
 
-			// sync on listeners reference, since in might change: Dispose drops it while packets wait
+			// sync on listeners reference, since in might change: Dispose clears and drops it while
+			// packets wait or one is handled, so the listeners are called from a copy
 			ArrayList current = listeners;
 			if (current == null) return;
 			lock(current.SyncRoot) 
 			{
-				foreach (ISocketListener listener in current) 
+				foreach (ISocketListener listener in current.ToArray()) 
 				{
 					listener.ProcessPacket(packet);
 				}
@@ -202,7 +203,7 @@ namespace ObtaNo.IO
 				Monitor.Pulse(receiveQueue);
 			}
 			log.Debug("post receive queue dispose");
-			sendQueue.Clear();
+			lock(sendQueue) sendQueue.Clear();
 
 			if( base.Connected == true ) 
 			{

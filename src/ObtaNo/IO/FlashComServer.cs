@@ -50,11 +50,20 @@ namespace ObtaNo.IO
         private void ReceiveData(IAsyncResult iar)
         {
             Socket client = (Socket)iar.AsyncState;
-            int recv = client.EndReceive(iar);
+            int recv;
+            try
+            {
+                recv = client.EndReceive(iar);
+            }
+            catch (SocketException)
+            {
+                // a client that resets the connection has left, as one that closes it
+                recv = 0;
+            }
             if (recv == 0)
             {
-                if (closing) return;
                 client.Close();
+                if (closing) return;
                 server.BeginAccept(new AsyncCallback(AcceptConn), server);
                 return;
             }

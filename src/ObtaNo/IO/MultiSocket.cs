@@ -24,6 +24,7 @@ namespace ObtaNo.IO
 
 		public MultiSocket()
 		{
+			sockets.Add(ConnectionReliability.UNRELIABLE, CreateUnreliableSocket());
 			CreateSockets();
 		}
 

@@ -83,8 +83,14 @@ namespace ObtaNo.IO
 			catch (SocketException se) 
 			{
 				log.Error("Unreliable socket FAILURE: " + se);
+				if (!closing)
+					BeginReceiveFrom (receiveBuffer, 0, receiveBuffer.Length, SocketFlags.None, ref epSender, new AsyncCallback (ReceiveData), epSender);
 				return;
 			} 
+			catch (ObjectDisposedException)
+			{
+				return;
+			}
 			catch (SecurityException)
 			{
 				if (!closing)
@@ -99,9 +105,9 @@ namespace ObtaNo.IO
 				{
 					OnPacketReceived(GetPacketFromBuffer());
 				} 
-				catch (Exception) 
+				catch (Exception e) 
 				{
-					log.Error("FAILED TO GET PACKET FROM BUFFER");
+					log.Error("FAILED TO GET PACKET FROM BUFFER: " + e);
 				}
 			} 
 			else 
