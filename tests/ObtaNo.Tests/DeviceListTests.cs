@@ -3,6 +3,7 @@ using System.Net;
 using System.Net.Sockets;
 using ObtaNo;
 using ObtaNo.Devices;
+using ObtaNo.Discovery;
 using ObtaNo.IO;
 using UnityEngine;
 using Xunit;
@@ -153,5 +154,8 @@ public class DeviceListTests : GameScene
 		Assert.True(Until(() => PhoneSaid("phone2", "call vibrate()")), Log);
 		Assert.Equal("Galaxy", Assert.Single(BMConnection.ControllerDevices).GetDeviceName());
 		Assert.False(RegistryGot("2 of 1 players"));
+
+		DeviceManager.GetInstance().KillDevice(BMConnection.ControllerDevice);
+		Assert.True(Until(() => PhoneSaid("phone2", "the game closed the link")));
 	}
 }

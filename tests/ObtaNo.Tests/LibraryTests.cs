@@ -44,6 +44,17 @@ public class LibraryTests : Scene
 	}
 
 	[Fact]
+	public void ConnectionWithNoErrorListenerTakesServerErrors()
+	{
+		UDPNetConnection connection = new UDPNetConnection(0, 0);
+
+		connection.HandleServerError("lost");
+		connection.HandleServerError(ObtaNoException.ACK_TIMEOUT, "Acks have timed out");
+
+		connection.Dispose();
+	}
+
+	[Fact]
 	public void AddressStoreKeepsEachAddressOnceAcrossARestart()
 	{
 		DNSUtility.addressStore = new UnityDNSAddressStore();

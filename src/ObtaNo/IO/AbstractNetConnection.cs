@@ -69,9 +69,9 @@ namespace ObtaNo.IO {
 							if(device.GetConnectionState() == ConnectionState.CONNECTED) {
 								long sinceConnectedTime = liveTime - device.GetConnectionTime().Ticks;						
 								System.TimeSpan  sinceConnectedSpan = new System.TimeSpan(sinceConnectedTime);
-								// The grace period here is 2 ms, against 2000 ms in
+								// A device connected less than 2000 ms ago is given a grace period, as in
 								// UnityAbstractDiscoveryService.
-								if((sinceConnectedSpan.Ticks / TimeSpan.TicksPerMillisecond) < 2) {
+								if((sinceConnectedSpan.Ticks / TimeSpan.TicksPerMillisecond) < 2000) {
 									continue;
 								}
 							}

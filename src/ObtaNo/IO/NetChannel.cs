@@ -145,6 +145,8 @@ namespace ObtaNo.IO
 		public void Dispose ()
 		{
 			netInterface = null;
+			if (setMessenger)
+				ums.InternalMessage -= HandleInternalMessage;
 		}
 
 		public INetConnection Connection {

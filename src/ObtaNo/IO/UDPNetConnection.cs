@@ -126,7 +126,7 @@ namespace ObtaNo.IO
         {
             IPAddress group = IPAddress.Parse(address);
             useMutlicast = true;
-            multicastAddress = new BMAddress(group, deviceAddress.unreliablePort, deviceAddress.unreliablePort);
+            multicastAddress = new BMAddress(group, deviceAddress.unreliablePort, deviceAddress.reliablePort);
         }
 
         protected void InvokeInternalMessage(BMInternalMessenger sender, string messageId, params object[] parameters)
@@ -161,17 +161,20 @@ namespace ObtaNo.IO
         {
            logger.Debug("GOT A SERVER ERROR");
             base.HandleServerError(msg);
-            serverError(new ObtaNoException(ObtaNoException.FATAL_ERROR, msg));    
+            if (serverError != null)
+                serverError(new ObtaNoException(ObtaNoException.FATAL_ERROR, msg));    
         }
 
         public void HandleServerMessage(string msg)
         {
-            serverError(new ObtaNoException(ObtaNoException.STATUS, msg));   
+            if (serverError != null)
+                serverError(new ObtaNoException(ObtaNoException.STATUS, msg));   
         }
 
         public void HandleServerError(int exceptionCode, string msg)
         {
-            serverError(new ObtaNoException(exceptionCode, msg));
+            if (serverError != null)
+                serverError(new ObtaNoException(exceptionCode, msg));
         }
 
         public void  ReleasePendingConnections()
@@ -228,7 +231,8 @@ namespace ObtaNo.IO
 
                 // we might want to do some more specific things based on which type of exception was thrown, but we mostly care in this
                 // case if it's the multicast and portinuse version which we can't proceed passsed
-                serverError(new ObtaNoSocketException(ObtaNoException.SOCKET_ERROR, e.Message, e.exception));
+                if (serverError != null)
+                    serverError(new ObtaNoSocketException(ObtaNoException.SOCKET_ERROR, e.Message, e.exception));
             }
             else if (e.type == BMSocketException.SOCKET_GENERAL_ERROR)
             {
@@ -693,6 +697,9 @@ namespace ObtaNo.IO
         public override void Dispose()
         {
             base.Dispose();
+            DeviceManager.GetInstance().DeviceKilled -= UDPNetConnection_DeviceKilled;
+            DeviceManager.GetInstance().DeviceAdded -= UDPNetConnection_DeviceAdded;
+            ObtaNo.Util.BMMessengerService.getInstance().InternalMessage -= HandleInternalMessage;
 
             lock (deviceLock)
             {
