@@ -213,8 +213,8 @@ public class BMConnection : MonoBehaviour
 	protected void Awake ()
 	{
 		// instance is static, so a copy arriving with a later scene destroys its whole GameObject.
-		// Only the first one persists across loads.
-		if (instance != null) {
+		// Only the first one persists across loads; getInstance may have found this one already.
+		if (instance != null && instance != this) {
 			DestroyImmediate (this.gameObject);
 		} else {
 			LoggerFactory.LogLevel = LoggingLevel;

@@ -13,8 +13,8 @@ namespace ObtaNo
 		
 		private static ILogger log = LoggerFactory.GetLogger("DNSUtility");
 		public static IPAddress[] GetIPAddressList() {
-			// Resolving the loopback address yields this host's name and its address list.
-			IPHostEntry localHostEntry = Dns.GetHostEntry (IPAddress.Loopback);
+			// Resolving this host's name yields its address list.
+			IPHostEntry localHostEntry = Dns.GetHostEntry (Dns.GetHostName ());
 			IPAddress[] adrList = localHostEntry.AddressList;
 			log.Debug("Hostname: {0}", localHostEntry.HostName);
 			foreach(IPAddress address in adrList) {
@@ -51,7 +51,7 @@ namespace ObtaNo
 			
 			
 			foreach(IPAddress ip in AddressList){
-				if(ip.ToString().Contains(subDomain)){
+				if(ip.ToString().StartsWith(subDomain + ".")){
 					log.Debug("Adding this to the list: "+ ip.ToString());
 					subDomainList.Add(ip);
 				}

@@ -76,12 +76,14 @@ namespace ObtaNo {
 		}
 		
 		public void AddListener(object listener) {
-			listeners.Add(listener);
+			lock(listeners.SyncRoot) listeners.Add(listener);
 		}
 		
 		public void RemoveListener(Object listener) {
-			if(listeners.Contains(listener)) {
-				listeners.Remove(listener);
+			lock(listeners.SyncRoot) {
+				if(listeners.Contains(listener)) {
+					listeners.Remove(listener);
+				}
 			}
 		}
 		
@@ -116,10 +118,10 @@ namespace ObtaNo {
             }
 
             if(eventString != "") {
-				// Listeners are called while holding the lock, so a listener that adds or removes
-				// listeners during the callback breaks the enumeration.
+				// Listeners are called on a copy of the list, so a listener may add or remove
+				// listeners during the callback.
 				lock(listeners.SyncRoot) { 
-                	foreach(object obj in listeners) {
+                	foreach(object obj in listeners.ToArray()) {
                     	Object[] args = new Object[] { device } ;
                     	UpdateListeners(obj, eventString, args);
                 	}

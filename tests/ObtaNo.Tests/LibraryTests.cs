@@ -2,7 +2,10 @@ using System;
 using System.Collections;
 using System.Collections.Generic;
 using System.IO;
+using System.Linq;
 using System.Net;
+using System.Net.NetworkInformation;
+using System.Net.Sockets;
 using System.Reflection;
 using System.Text.RegularExpressions;
 using ObtaNo;
@@ -41,6 +44,15 @@ public class LibraryTests : Scene
 		Assert.False(DNSUtility.DeviceOnAvailableSubDomain(device));
 		device.SetAddress(new BMAddress(IPAddress.Parse("127.0.0.9"), 1, 2));
 		Assert.True(DNSUtility.DeviceOnAvailableSubDomain(device));
+
+		// A phone on the network of one of this machine's interfaces, not only on loopback.
+		UnicastIPAddressInformation lan = NetworkInterface.GetAllNetworkInterfaces().SelectMany(n => n.GetIPProperties().UnicastAddresses)
+			.FirstOrDefault(u => u.Address.AddressFamily == AddressFamily.InterNetwork && !IPAddress.IsLoopback(u.Address));
+		if (lan != null) {
+			string address = lan.Address.ToString();
+			device.SetAddress(new BMAddress(IPAddress.Parse(address.Substring(0, address.LastIndexOf('.')) + ".250"), 1, 2));
+			Assert.True(DNSUtility.DeviceOnAvailableSubDomain(device));
+		}
 	}
 
 	[Fact]
@@ -134,7 +146,7 @@ public class LibraryTests : Scene
 		logger.Debug("d");
 		logger.Info("i");
 		logger.Info("i {0}", 1);
-		logger.Warn("w {0}", 1);
+		logger.Warn("w {0}{1}", 1, null);
 		logger.Error("e");
 
 		string[] lines = inGame.Output.Split('\n', StringSplitOptions.RemoveEmptyEntries);

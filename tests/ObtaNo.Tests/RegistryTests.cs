@@ -36,6 +36,28 @@ public class RegistryTests : GameScene
 		Assert.True(Until(() => Log.Contains("True: update with registry server")));
 	}
 
+	private class AsksFirst : MonoBehaviour
+	{
+		protected void Awake()
+		{
+			BMConnection.getInstance();
+		}
+	}
+
+	[Fact]
+	public void ConnectionAskedForBeforeItsAwakeStays()
+	{
+		GameObject go = new GameObject("ObtaNo");
+		go.SetActive(false);
+		go.AddComponent<AsksFirst>();
+		BMConnection connection = go.AddComponent<BMConnection>();
+
+		go.SetActive(true);
+
+		Assert.True(connection);
+		Assert.Same(connection, BMConnection.getInstance());
+	}
+
 	[Fact]
 	public void EmptyAppIdOpensNoConnection()
 	{

@@ -60,6 +60,12 @@ public class WebDiscoveryTests : GameScene
 		Assert.Equal("phone1", device.GetDeviceId());
 		Assert.Equal(DeviceType.Android, device.GetDeviceType());
 		Assert.Equal(new BMAddress(IPAddress.Loopback, phone.UdpPort, phone.TcpPort).ToString(), device.GetAddress().ToString());
+
+		// Left disconnected in the store, as ReleaseControllingDevices leaves it, it is announced again.
+		device.UpdateConnectionState(ConnectionState.DISCONNECTED);
+		Assert.True(Until(() => added.Count == 2));
+		Assert.Same(device, added[1]);
+		Assert.Equal(ConnectionState.AVAILABLE, device.GetConnectionState());
 	}
 
 	[Fact]

@@ -109,7 +109,7 @@ namespace ObtaNo.Discovery {
 						if(cachedDevice.GetConnectionState()!= IO.ConnectionState.CONNECTED
 							&& cachedDevice.GetConnectionState()!= IO.ConnectionState.AVAILABLE){
 							cachedDevice.UpdateConnectionState(IO.ConnectionState.AVAILABLE);
-							SendInternalMessage("DeviceAdded", device);
+							SendInternalMessage("DeviceAdded", cachedDevice);
 						}
 					}
 				}
@@ -147,6 +147,7 @@ namespace ObtaNo.Discovery {
 				server.Dispose();
 			}
 			server = null;
+			BMMessengerService.getInstance().InternalMessage -= HandleInternalMessage;
 			instance = null;
 		}
 		

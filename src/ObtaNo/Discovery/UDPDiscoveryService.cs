@@ -47,6 +47,7 @@ namespace ObtaNo.Discovery {
 		}
 
 		public void StartPingTimer() {
+			if(pingListTimer != null) pingListTimer.Dispose ();
 			pingListTimer = new Timer (new TimerCallback (SendPings), null, SettingsManager.PING_TIMER_FREQ, SettingsManager.PING_TIMER_FREQ);
 		}
 

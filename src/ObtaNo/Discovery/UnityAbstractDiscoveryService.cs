@@ -24,10 +24,11 @@ namespace ObtaNo.Discovery {
 		protected IDeviceStore deviceStore;
 
 		/// <summary>
-		/// The alive timer starts in the constructor, before any discovery begins, so CheckAlive
-		/// can run while the store is still empty.
+		/// The alive timer starts on Awake, which the engine calls once per component (unlike the
+		/// constructor), before any discovery begins, so CheckAlive can run while the store is
+		/// still empty.
 		/// </summary>
-		public UnityAbstractDiscoveryService() {
+		protected void Awake() {
 			StartAliveTimer();
 			deviceStore = DeviceStore.GetInstance();
 		}

@@ -179,7 +179,7 @@ namespace ObtaNo.Util.Logging
 
 			System.Text.StringBuilder sb = new System.Text.StringBuilder(message);
 			for(int i=0;i<paramsList.Length;i++) {
-				sb.Replace("{"+i+"}", paramsList[i].ToString());
+				sb.Replace("{"+i+"}", Convert.ToString(paramsList[i]));
 			}
 			return sb.ToString();
 		}
