@@ -17,7 +17,7 @@ namespace ObtaNo.IO
 		public const int readTimeout = 10000;
 
 		protected ArrayList listeners = new ArrayList();
-		protected byte[] receiveBuffer = new byte[1024];
+		protected byte[] receiveBuffer = new byte[RECEIVE_BUFFER_SIZE];
 		protected bool connected = false;
 		// Used for killing thread on close
 		protected volatile bool closing = false;
@@ -85,8 +85,8 @@ namespace ObtaNo.IO
 			SetSocketOption(SocketOptionLevel.Socket, SocketOptionName.ReceiveTimeout, 5);
 
 			// Disable lingering on close
-			LingerOption NoDelay = new LingerOption(false, 0);
-			SetSocketOption(SocketOptionLevel.Socket, SocketOptionName.Linger, NoDelay);
+			LingerOption lingerOption = new LingerOption(false, 0);
+			SetSocketOption(SocketOptionLevel.Socket, SocketOptionName.Linger, lingerOption);
 
 			// Start up the threads that will read and write off the two queues
 			StartQueueReaders();
@@ -170,8 +170,6 @@ namespace ObtaNo.IO
 
 		protected virtual void PacketReceived(Packet packet) 
 		{
-			bool isData = (packet.PacketType == PacketType.DATA);
-
 			// sync on listeners reference, since in might change: Dispose clears and drops it while
 			// packets wait or one is handled, so the listeners are called from a copy
 			ArrayList current = listeners;

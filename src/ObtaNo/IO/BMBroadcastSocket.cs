@@ -29,7 +29,7 @@ namespace ObtaNo.IO
 			try 
 			{
 				EndPoint ep = new IPEndPoint(IPAddress.Broadcast, address.unreliablePort);
-				int bytes = SendTo(packet.ToStream(1024).Buffer, ep);
+				SendTo(packet.ToStream(1024).Buffer, ep);
 			} 
 			catch (SocketException se) 
 			{

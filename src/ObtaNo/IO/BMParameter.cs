@@ -115,8 +115,7 @@ namespace ObtaNo.IO
 						bytes = BitConverter.GetBytes((Boolean)val);
 						break;
 					case "String":
-						Encoding e = new UTF8Encoding();
-						byte[] sbytes = e.GetBytes((String)val);
+						byte[] sbytes = new UTF8Encoding().GetBytes((String)val);
 						stream.WriteShort((Int16)sbytes.Length);
 						stream.WriteBytes(sbytes);
 						break;

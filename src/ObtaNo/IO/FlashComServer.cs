@@ -21,8 +21,7 @@ namespace ObtaNo.IO
         {
             ps = new PolicyServer();
             server = new Socket(AddressFamily.InterNetwork, SocketType.Stream, ProtocolType.Tcp);
-            IPEndPoint ipep = new IPEndPoint(IPAddress.Any, 7130);
-            server.Bind(ipep);
+            server.Bind(new IPEndPoint(IPAddress.Any, 7130));
             server.Listen(5);
             server.BeginAccept(new AsyncCallback(AcceptConn), server);
         }
@@ -32,8 +31,8 @@ namespace ObtaNo.IO
         private void AcceptConn(IAsyncResult iar)
         {
             if (closing) return;
-            Socket oldserver = (Socket)iar.AsyncState;
-            Socket client = oldserver.EndAccept(iar);
+            Socket listener = (Socket)iar.AsyncState;
+            Socket client = listener.EndAccept(iar);
             logger.Debug("Connection Established");
             client.BeginReceive(data, 0, size, SocketFlags.None, new AsyncCallback(ReceiveData), client);
         }
@@ -42,7 +41,7 @@ namespace ObtaNo.IO
         private void SendData(IAsyncResult iar)
         {
             Socket client = (Socket)iar.AsyncState;
-            int sent = client.EndSend(iar);
+            client.EndSend(iar);
             client.BeginReceive(data, 0, size, SocketFlags.None, new AsyncCallback(ReceiveData), client);
         }
 

@@ -13,7 +13,7 @@ namespace ObtaNo.IO
 		public Handshake() {
 		}
 		
-		internal Version parseInt(int i) {
+		internal Version ParseVersion(int i) {
 			// Packs a version into one int: top 8 bits major, next 8 minor, low 16 build. For
 			// example 0x01020003 gives 1.2.3.
 			return new Version(((i >> 24) & 0xFF), ((i >> 16) & 0xFF), (i & 0xFFFF));
@@ -24,8 +24,8 @@ namespace ObtaNo.IO
 		/// requires, and must match the order WriteHandshake writes them.
 		/// </summary>
 		internal void ParseHandshake(BMStream input) {
-			remoteVersion = parseInt(input.ReadInt());
-			remoteRequired = parseInt(input.ReadInt());
+			remoteVersion = ParseVersion(input.ReadInt());
+			remoteRequired = ParseVersion(input.ReadInt());
 			
 			log.Debug("got the versions: {0}, {1}", remoteVersion, remoteRequired);
 		}
@@ -42,7 +42,7 @@ namespace ObtaNo.IO
 		}
 		
 		/// <summary>
-		/// Same bit layout as parseInt, rendered as "major.minor.patch".
+		/// Same bit layout as ParseVersion, rendered as "major.minor.patch".
 		/// </summary>
 		internal static string GetStringVersion(int version) {
 			int major = (version >> 24) & 0xFF;

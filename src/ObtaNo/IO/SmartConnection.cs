@@ -18,9 +18,9 @@ namespace ObtaNo.IO
 
         public static new SmartConnection GetInstance()
         {
-            var f = (instance == null) ? new SmartConnection() : instance;
-            instance = f;
-            return f;
+            var connection = (instance == null) ? new SmartConnection() : instance;
+            instance = connection;
+            return connection;
         }
 
         private System.Threading.Timer checkStatusTimer;
@@ -31,8 +31,7 @@ namespace ObtaNo.IO
             if (instance == null)
             {
                 instance = this;
-                TimerCallback checkStatus = new TimerCallback(CheckStatus);
-                checkStatusTimer = new System.Threading.Timer(checkStatus, new Object(), 200, 200);
+                checkStatusTimer = new System.Threading.Timer(CheckStatus, new Object(), 200, 200);
             }
         }
 

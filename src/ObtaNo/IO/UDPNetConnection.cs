@@ -65,16 +65,16 @@ namespace ObtaNo.IO
 
         public static UDPNetConnection GetInstance()
         {
-            var f = (instance == null)? new UDPNetConnection() : instance;
-            instance = f;
-            return f;
+            var connection = (instance == null)? new UDPNetConnection() : instance;
+            instance = connection;
+            return connection;
         }
 
         protected static object deviceLock = new object();
 
         private int localSequence = 0;
         protected BMAddress multicastAddress = null;
-        protected bool useMutlicast = false;
+        protected bool useMulticast = false;
         protected Delegate testThreadDelegate;
         private int socketTests = 0;
 
@@ -125,7 +125,7 @@ namespace ObtaNo.IO
         public void JoinMulticast(string address)
         {
             IPAddress group = IPAddress.Parse(address);
-            useMutlicast = true;
+            useMulticast = true;
             multicastAddress = new BMAddress(group, deviceAddress.unreliablePort, deviceAddress.reliablePort);
         }
 
@@ -203,10 +203,9 @@ namespace ObtaNo.IO
             {
                 deviceSocket = new UnreliableSocket();
 
-                if (useMutlicast)
+                if (useMulticast)
                 {
-                    var s = deviceSocket as UnreliableSocket;
-                    s.ConnectMulticast(multicastAddress);
+                    (deviceSocket as UnreliableSocket).ConnectMulticast(multicastAddress);
                     deviceSocket.BindSocket(new BMAddress(System.Net.IPAddress.Any, multicastAddress.unreliablePort, multicastAddress.reliablePort));
                 }
                 else
@@ -313,7 +312,7 @@ namespace ObtaNo.IO
             {
                 WriteLocalHeaders(packet);
 
-                if (useMutlicast)
+                if (useMulticast)
                 {
                     deviceSocket.Send(packet, null);
                 }
@@ -576,20 +575,18 @@ namespace ObtaNo.IO
                         if (device.GetDeviceId() == ackDevice.GetDeviceId())
                         {
 
-                            BMDevice resDevice = (BMDevice)device;
-
                             if (targetDevice.GetConnectionState() == ConnectionState.CONNECTED)
                             {
 
                                 Packet connectDatagram = new Packet();
                                 connectDatagram.PacketType = PacketType.DATA;
-                                connectDatagram.DeviceId = resDevice.GetDeviceId();
-                                connectDatagram.DeviceName = resDevice.GetDeviceName();
+                                connectDatagram.DeviceId = device.GetDeviceId();
+                                connectDatagram.DeviceName = device.GetDeviceName();
                                 connectDatagram.Channel = 0;
 
                                 logger.Debug("SENDING RESPONSE TO ACK: " + targetDevice.GetAddress());
 
-                                connectDatagram.DeviceType = resDevice.GetDeviceType();
+                                connectDatagram.DeviceType = device.GetDeviceType();
                                 targetDevice.GetSocket().Send(connectDatagram, targetDevice.GetAddress());
 
                             }
@@ -704,11 +701,11 @@ namespace ObtaNo.IO
             lock (deviceLock)
             {
                 instance = null;
-                if ((object)pingListTimer != null)
+                if (pingListTimer != null)
                 {
                     pingListTimer.Dispose();
                 }
-                if ((object)ackListTimer != null)
+                if (ackListTimer != null)
                 {
                     ackListTimer.Dispose();
                 }
@@ -733,13 +730,13 @@ namespace ObtaNo.IO
                     broadcastSocket.Dispose();
                 }
 
-                if ((object)pingList != null)
+                if (pingList != null)
                 {
                     pingList.Clear();
                     pingList = null;
                 }
 
-                if ((object)ackList != null)
+                if (ackList != null)
                 {
                     ackList.Clear();
                     ackList = null;

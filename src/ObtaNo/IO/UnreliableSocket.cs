@@ -158,7 +158,7 @@ namespace ObtaNo.IO
 					}
 					log.Debug("attempting to bind: " + IPAddress.Any.ToString() + " " + address.UnreliableEndPoint.Port);
 					ep = new IPEndPoint(IPAddress.Any, address.UnreliableEndPoint.Port);
-					epSender = (EndPoint)ep;
+					epSender = ep;
 					Bind(ep);
 				}
 				catch (SocketException se) 
