@@ -39,7 +39,7 @@ namespace ObtaNo {
 				// make a new packet with the bytes not the values...cause there is metadata
 				Packet p = new Packet();
 				p.PacketType = PacketType.DATA;
-				p.Channel = 5;
+				p.Channel = Channel;
 				p.Message = new BMByteChunk(setId, i, chunkCount, bytes.Length, chunk);
 
 				this.SendPacket(p, toDevice);

@@ -27,8 +27,7 @@ namespace ObtaNo
 		}
 		
 		private static void CreateAddressList() {
-            IPAddress[] IPv4 = GetIPAddressList();
-			addressList = IPv4;
+            addressList = GetIPAddressList();
 		}
 		
 		public static IPAddress[] AddressList {

@@ -18,13 +18,13 @@ namespace ObtaNo
 		
 		public List<String> addresses;
 		
-		private XmlSerializer xsl = new XmlSerializer(typeof(List<String>));
+		private XmlSerializer serializer = new XmlSerializer(typeof(List<String>));
 		
 		public UnityDNSAddressStore() {
 			if(PlayerPrefs.HasKey("DNSAddresses")) {
 				
 				TextReader tr = new StringReader(PlayerPrefs.GetString("DNSAddresses"));
-				addresses = (List<String>)xsl.Deserialize(tr);
+				addresses = (List<String>)serializer.Deserialize(tr);
 			} else {
 				addresses = new List<String>();
 			}
@@ -35,7 +35,7 @@ namespace ObtaNo
 			// Duplicates are skipped by text comparison, so the stored list holds each address
 			// once.
 			foreach(String ip in addresses) {
-				if(ip.ToString().Equals(address.ToString())) {
+				if(ip.Equals(address.ToString())) {
 					return;
 				}
 			}
@@ -43,7 +43,7 @@ namespace ObtaNo
 			
 			
 			TextWriter writer = new StringWriter();
-			xsl.Serialize(writer, addresses);
+			serializer.Serialize(writer, addresses);
 			// The whole list is rewritten on each new address.
 			PlayerPrefs.SetString("DNSAddresses", writer.ToString());
 			

@@ -81,16 +81,16 @@ namespace ObtaNo.Discovery
 						TimeSpan elapsedTime = new TimeSpan (elapsed);
 						// if we havent heard anything from the server kill it
 						int timer = device.GetConnectionState() == ConnectionState.CONNECTED ? KeepAliveTimer : PingAliveTimer;
-						if (elapsedTime.Ticks / 10000 > timer) {
+						if (elapsedTime.Ticks / TimeSpan.TicksPerMillisecond > timer) {
 							if ( device.GetConnectionState() == ConnectionState.CONNECTED ){
 								long elapsedConnection = currentTime - device.GetConnectionTime().Ticks;
 								TimeSpan connectionTime = new TimeSpan(elapsedConnection);
-								logger.Debug ("Time since Connectiong: " + (elapsedConnection / 10000));
-								if ( connectionTime.Ticks / 10000 < 2000 ){
+								logger.Debug ("Time since Connectiong: " + (elapsedConnection / TimeSpan.TicksPerMillisecond));
+								if ( connectionTime.Ticks / TimeSpan.TicksPerMillisecond < 2000 ){
 									continue;
 								}
 							}
-							logger.Debug ("No data received for {0}ms [{1}ms]", (elapsedTime.Ticks / 10000), timer);
+							logger.Debug ("No data received for {0}ms [{1}ms]", (elapsedTime.Ticks / TimeSpan.TicksPerMillisecond), timer);
 							KillDevice(device);
 							break;
 						}

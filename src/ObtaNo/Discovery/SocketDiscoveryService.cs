@@ -172,17 +172,17 @@ namespace ObtaNo.Discovery {
 		
 		public void deviceConnectRequested(BMRegistryInfo clientInfo) {
 			BMDevice device = clientInfo.device;
-			BMDevice test = DeviceStore.GetInstance().GetDevice(device.GetDeviceId());
+			BMDevice storedDevice = DeviceStore.GetInstance().GetDevice(device.GetDeviceId());
 			// A device already connected is left alone so a repeat request cannot reset its
 			// channels.
-			if(test != null && test.GetConnectionState() == ConnectionState.CONNECTED){
-				logger.Debug("Not connecting currently connected device: " + test.GetDeviceName());
+			if(storedDevice != null && storedDevice.GetConnectionState() == ConnectionState.CONNECTED){
+				logger.Debug("Not connecting currently connected device: " + storedDevice.GetDeviceName());
 				return;
 			}
 			// A known device is reused so the store keeps one object per id; only a new device
 			// gets the registry's address and channels.
-			if(test != null){
-				device = test;
+			if(storedDevice != null){
+				device = storedDevice;
 			} else {
 				device.SetAddress(clientInfo.address);
 				device.CreateChannels(clientInfo.address);

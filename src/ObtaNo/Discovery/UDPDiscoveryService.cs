@@ -17,15 +17,15 @@ namespace ObtaNo.Discovery {
 	public class UDPDiscoveryService : AbstractDiscoveryService, ISocketListener, IDiscoveryService, BMInternalMessenger {
 
 		private Timer pingListTimer;
-		protected int unreliableSocket;
-		protected int reliableSocket;
+		protected int unreliablePort;
+		protected int reliablePort;
 		protected BMAddress broadcastAddress;
 		private BMBroadcastSocket broadcastSocket;
 
 		private static ILogger log = LoggerFactory.GetLogger ("UDPDiscoveryService");
 
-		public UDPDiscoveryService (int unreliableSocket, int reliableSocket) :
-		this (unreliableSocket, reliableSocket, false)
+		public UDPDiscoveryService (int unreliablePort, int reliablePort) :
+		this (unreliablePort, reliablePort, false)
 		{
 		}
 
@@ -34,14 +34,14 @@ namespace ObtaNo.Discovery {
 			BMMessengerService.getInstance ().AddMessenger (this);
 		}
 
-		public UDPDiscoveryService (int unreliableSocket, int reliableSocket, bool sendPings) {
+		public UDPDiscoveryService (int unreliablePort, int reliablePort, bool sendPings) {
 			Init ();
 
-			this.unreliableSocket = unreliableSocket;
-			this.reliableSocket = reliableSocket;
+			this.unreliablePort = unreliablePort;
+			this.reliablePort = reliablePort;
 
 			// we need to make a datagram packet with a broadcast target
-			broadcastAddress = new BMAddress(IPAddress.Broadcast, reliableSocket, unreliableSocket);
+			broadcastAddress = new BMAddress(IPAddress.Broadcast, reliablePort, unreliablePort);
 
 			if(sendPings) StartPingTimer();
 		}
@@ -93,23 +93,23 @@ namespace ObtaNo.Discovery {
 			}
 
 			IDeviceStore store = DeviceStore.GetInstance ();
-			string devicetId = packet.DeviceId;
+			string deviceId = packet.DeviceId;
 
 			BMDevice device = null;
 			
 			// see if that device is already in the device store
-			if (!store.ContainsDevice(devicetId)) {
+			if (!store.ContainsDevice(deviceId)) {
 				// if not then create a new BMDevice and add it to the list.
 				DeviceType type = packet.DeviceType;
-				device = DeviceFactory.GetFactory (type).NewDevice (packet.DeviceName, devicetId);
+				device = DeviceFactory.GetFactory (type).NewDevice (packet.DeviceName, deviceId);
 				device.CreateChannels(receivedMessage.deviceAddress);
 				store.AddDevice(device);
 				log.Debug ("adding the device: " + device.GetDeviceId ());
 				device.UpdateConnectionState (ConnectionState.AVAILABLE);
 				device.SetAlive (packet.Received);
-				dh(this, "DeviceAdded", new object[] { device });
+				internalMessage(this, "DeviceAdded", new object[] { device });
 			} else {
-				device = store.GetDevice(devicetId);
+				device = store.GetDevice(deviceId);
 			}
 			if (device.GetConnectionState () != ConnectionState.CONNECTED)
 				device.SetAlive (packet.Received);
@@ -127,20 +127,20 @@ namespace ObtaNo.Discovery {
 
 		#region delegates
 
-		private DiscoveryCompleteEvent dg;
+		private DiscoveryCompleteEvent discoveryComplete;
 		public event DiscoveryCompleteEvent DiscoveryComplete {
 			[MethodImpl(MethodImplOptions.Synchronized)]
-			add { dg += value; }
+			add { discoveryComplete += value; }
 			[MethodImpl(MethodImplOptions.Synchronized)]
-			remove { dg -= value; }
+			remove { discoveryComplete -= value; }
 		}
 
-		private DeviceAddedEvent df;
+		private DeviceAddedEvent deviceAdded;
 		public event DeviceAddedEvent DeviceAdded {
 			[MethodImpl(MethodImplOptions.Synchronized)]
-			add { df += value; }
+			add { deviceAdded += value; }
 			[MethodImpl(MethodImplOptions.Synchronized)]
-			remove { df -= value; }
+			remove { deviceAdded -= value; }
 		}
 
 		#endregion
@@ -153,7 +153,7 @@ namespace ObtaNo.Discovery {
 		public override void StartDiscovery() {
 			broadcastSocket = new BMBroadcastSocket ();
 			broadcastSocket.AddListener (this);
-			broadcastSocket.BindSocket (new BMAddress (IPAddress.Any, unreliableSocket, reliableSocket));
+			broadcastSocket.BindSocket (new BMAddress (IPAddress.Any, unreliablePort, reliablePort));
 			broadcastSocket.BeginWaitingForData ();
 
 			// check if we need to start the ping
@@ -180,13 +180,13 @@ namespace ObtaNo.Discovery {
 
 		#region internal messenger functions
 
-		private BMInternalMessageEvent dh;
+		private BMInternalMessageEvent internalMessage;
 		public event BMInternalMessageEvent BMInternalMessage
 		{
 			[MethodImpl(MethodImplOptions.Synchronized)]
-			add { dh += value; }
+			add { internalMessage += value; }
 			[MethodImpl(MethodImplOptions.Synchronized)]
-			remove { dh -= value; }
+			remove { internalMessage -= value; }
 		}
 
 		/// <summary>
@@ -203,7 +203,7 @@ namespace ObtaNo.Discovery {
 		/// </param>
 		public void HandleInternalMessage(BMInternalMessenger sender, string messageId, params object[] parameters) {
 			if (sender == this && messageId == "DeviceAdded") {
-				if (df != null) df (parameters[0] as BMDevice);
+				if (deviceAdded != null) deviceAdded (parameters[0] as BMDevice);
 			}
 		}
 
