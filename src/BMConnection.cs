@@ -313,8 +313,7 @@ public class BMConnection : MonoBehaviour
 
 	protected void Start ()
 	{
-		short status = 0;
-		ObtaNo.IO.BMRegistry.GetType (status);
+		ObtaNo.IO.BMRegistry.GetType (0);
 
 
 
@@ -429,8 +428,7 @@ public class BMConnection : MonoBehaviour
 								//If the controller image is there, we don't want to disconnect
 								//But we certainly want to notify something happened on the connection.
 						} else {
-								if ((int)base_exception.SocketErrorCode == 10048) {
-										//10048 = address already bound.
+								if (base_exception.SocketErrorCode == SocketError.AddressAlreadyInUse) {
 					
 										//We have 2 instances of the game running.
 										ReleaseControllingDevices ();
@@ -577,17 +575,17 @@ public class BMConnection : MonoBehaviour
 		
 	}
 	
-	private Vector2 scrollP = Vector2.zero;
-	private string outD = "";
+	private Vector2 scrollPosition = Vector2.zero;
+	private string logOutput = "";
 	
 	protected void LogGUI ()
 	{
 		if (logger is InGameLogger)
-						outD = (logger as InGameLogger).Output;
+						logOutput = (logger as InGameLogger).Output;
 		GUI.Box (new Rect (300, 25, 500, Screen.height - 60), "Log Output");
-		scrollP = GUI.BeginScrollView (new Rect (301, 50, 499, Screen.height - 101), scrollP, new Rect (0, 0, 500, 5000000));
+		scrollPosition = GUI.BeginScrollView (new Rect (301, 50, 499, Screen.height - 101), scrollPosition, new Rect (0, 0, 500, 5000000));
 		
-		outD = GUI.TextArea (new Rect (10, 20, 490, 5000000), outD);
+		logOutput = GUI.TextArea (new Rect (10, 20, 490, 5000000), logOutput);
 		
 		GUI.EndScrollView ();
 	}
@@ -822,7 +820,7 @@ public class BMConnection : MonoBehaviour
 		if (MessageHandler != null) {
 					
 						if (device != null)
-										(device as TouchDevice).MessageHandler.Client = MessageHandler;
+										device.MessageHandler.Client = MessageHandler;
 		}
 
 	}

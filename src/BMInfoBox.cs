@@ -43,8 +43,8 @@ public class BMInfoBox : MonoBehaviour
 	
     protected IEnumerator delayAlpha(float delay, float target) 
 	{
-		float ticks = Time.realtimeSinceStartup; 
-	    while (Time.realtimeSinceStartup < ticks + delay)
+		float start = Time.realtimeSinceStartup; 
+	    while (Time.realtimeSinceStartup < start + delay)
 		{
 			yield return new WaitForEndOfFrame();
 	    }

@@ -103,7 +103,7 @@ public class DeviceLabel : MonoBehaviour {
 			clickable = clickable && Time.realtimeSinceStartup > lastClick + 1;
 			
 			if(isConnected) {
-				if(GUI.Button(new Rect(106, height - disconnectButton.height * scale - 6, disconnectButton.width * 1.18f, disconnectButton.height * scale), disconnectButton, "label") && clickable) {
+				if(GUI.Button(new Rect(106, height - disconnectButton.height * scale - 6, disconnectButton.width * scale, disconnectButton.height * scale), disconnectButton, "label") && clickable) {
 					BMConnection.getInstance().DisconnectDevice(device);
 					closeTray();
 					lastClick = Time.realtimeSinceStartup;
@@ -125,7 +125,6 @@ public class DeviceLabel : MonoBehaviour {
 		if (lastTop > ret) {
 			ret = lastTop - ((lastTop - ret) * 0.4f);
 		}
-		Color tmp = GUI.color;
 		
 		Texture2D icon = disconnectedIcon;
 		

@@ -32,9 +32,8 @@ public class UnityTouchManager : MonoBehaviour, ITouchManager {
         {
             int newPhases = 0;
             // get all the touches and add them to the client
-            foreach (TouchState t in touches)
+            foreach (TouchState touch in touches)
             {
-                TouchState touch = t;
                 if (phases.ContainsKey(touch.touchID))
                 {
                     // this touch has already been added

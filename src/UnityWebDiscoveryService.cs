@@ -90,12 +90,12 @@ public class UnityWebDiscoveryService : UnityAbstractDiscoveryService, IDiscover
 		ResponseDeviceNode[] devices = JsonMapper.ToObject<ResponseDeviceNode[]>(str);
 		List<BMDevice> devicesList = new List<BMDevice>();
 		
-		foreach(ResponseDeviceNode device in devices){
-			log.Debug(device.name + " " + device.localAddress);
-			BMDevice device2 = DeviceFactory.GetFactory((DeviceType) int.Parse(device.type)).NewDevice(device.name, device.id);
-			device2.CreateChannels(new BMAddress(IPAddress.Parse(device.localAddress), device.unreliablePort, device.reliablePort));
-			device2.UpdateConnectionState(ConnectionState.AVAILABLE);
-			devicesList.Add(device2);
+		foreach(ResponseDeviceNode node in devices){
+			log.Debug(node.name + " " + node.localAddress);
+			BMDevice device = DeviceFactory.GetFactory((DeviceType) int.Parse(node.type)).NewDevice(node.name, node.id);
+			device.CreateChannels(new BMAddress(IPAddress.Parse(node.localAddress), node.unreliablePort, node.reliablePort));
+			device.UpdateConnectionState(ConnectionState.AVAILABLE);
+			devicesList.Add(device);
 		}
 		// Raised even when the list is empty, so listeners see an empty result rather than
 		// nothing.
