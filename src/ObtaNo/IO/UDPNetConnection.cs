@@ -161,14 +161,12 @@ namespace ObtaNo.IO
         {
            logger.Debug("GOT A SERVER ERROR");
             base.HandleServerError(msg);
-            if (serverError != null)
-                serverError(new ObtaNoException(ObtaNoException.FATAL_ERROR, msg));    
+            HandleServerError(ObtaNoException.FATAL_ERROR, msg);
         }
 
         public void HandleServerMessage(string msg)
         {
-            if (serverError != null)
-                serverError(new ObtaNoException(ObtaNoException.STATUS, msg));   
+            HandleServerError(ObtaNoException.STATUS, msg);
         }
 
         public void HandleServerError(int exceptionCode, string msg)
