@@ -77,6 +77,8 @@ namespace ObtaNo.IO
         protected bool useMulticast = false;
         protected Delegate testThreadDelegate;
         private int socketTests = 0;
+        // the manager this connection listens to, which may be disposed before this connection
+        private DeviceManager deviceManager;
 
         protected BMDevice InPingList(string id)
         {
@@ -96,8 +98,9 @@ namespace ObtaNo.IO
         {
             logger.Debug("COUNT: {0}", COUNT++);
 
-            DeviceManager.GetInstance().DeviceKilled += new DeviceKilledEvent(UDPNetConnection_DeviceKilled);
-            DeviceManager.GetInstance().DeviceAdded += new DeviceAddedEvent(UDPNetConnection_DeviceAdded);
+            deviceManager = DeviceManager.GetInstance();
+            deviceManager.DeviceKilled += new DeviceKilledEvent(UDPNetConnection_DeviceKilled);
+            deviceManager.DeviceAdded += new DeviceAddedEvent(UDPNetConnection_DeviceAdded);
 			ObtaNo.Util.BMMessengerService.getInstance().InternalMessage += new BMInternalMessageEvent(HandleInternalMessage);
 			ObtaNo.Util.BMMessengerService.getInstance().AddMessenger(this);
 
@@ -692,8 +695,8 @@ namespace ObtaNo.IO
         public override void Dispose()
         {
             base.Dispose();
-            DeviceManager.GetInstance().DeviceKilled -= UDPNetConnection_DeviceKilled;
-            DeviceManager.GetInstance().DeviceAdded -= UDPNetConnection_DeviceAdded;
+            deviceManager.DeviceKilled -= UDPNetConnection_DeviceKilled;
+            deviceManager.DeviceAdded -= UDPNetConnection_DeviceAdded;
             ObtaNo.Util.BMMessengerService.getInstance().InternalMessage -= HandleInternalMessage;
 
             lock (deviceLock)
